@@ -140,7 +140,7 @@ namespace Interop.WUApiLib
         [JsonIgnore]
         public bool Online { get; set; }
 
-        // The store holds only what is on the machine, so every criteria matches all its updates.
+        // The one criteria the provider sends matches hidden and non-hidden updates: all of them.
         public SearchResult Search(string criteria)
         {
             return new SearchResult() { Updates = Updates };
