@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using IXVEVO.TouchpointAnalyticsClient.Commons;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Configuration;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Interfaces;
 using IXVEVO.TouchpointAnalyticsClient.Commons.Objects;
 using IXVEVO.TouchpointAnalyticsClient.DataClasses.WindowsUpdates;
 using IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates;
+using Interop.WUApiLib;
 using Xunit;
 
 namespace WindowsUpdates.Tests
@@ -49,14 +51,22 @@ namespace WindowsUpdates.Tests
         /// One provider run over a store of these updates and history entries; null updates
         /// leave the store out, as when the Windows Update service is unavailable.
         /// </summary>
-        private List<WindowsUpdatesDataClass> Run(string updates, string history = "")
+        private List<WindowsUpdatesDataClass> Run(string updates, string history = "", WindowsUpdatesProvider provider = null)
         {
             var dataFile = Path.Combine(_folder, "updates.json");
             File.WriteAllText(dataFile, $"{{'Updates':[{updates}],'History':[{history}]}}");
             Environment.SetEnvironmentVariable("WUAPILIB_DATA", updates == null ? null : dataFile);
             var collector = new ListCollector();
-            new WindowsUpdatesProvider().CollectNewDataClasses(_stateFile, collector);
+            (provider ?? new WindowsUpdatesProvider()).CollectNewDataClasses(_stateFile, collector);
             return collector.Collected.Cast<WindowsUpdatesDataClass>().ToList();
+        }
+
+        private class FailingSearchProvider : WindowsUpdatesProvider
+        {
+            protected override List<WindowsUpdatesDataClass> GetWindowsUpdatesList(IUpdateSearcher uSearcher)
+            {
+                throw new COMException("The search failed");
+            }
         }
 
         private class ListCollector : IDataClassCollector
@@ -141,13 +151,14 @@ namespace WindowsUpdates.Tests
         }
 
         [Fact]
-        public void UnavailableServiceEndsTheRunAndReportsPendingAsNotApplicable()
+        public void UnavailableServiceOrFailedSearchEndsTheRunAndKeepsTheState()
         {
             Run(Update("A") + "," + Update("I", ",'IsInstalled':true"));
+            var state = _stateFile.ReadFile();
 
-            var collected = Run(null);
-
-            Assert.Equal(("A", "Not Applicable"), (collected.Single().Id, collected.Single().Status));
+            Assert.Empty(Run(null));
+            Assert.Empty(Run(Update("A"), "", new FailingSearchProvider()));
+            Assert.Equal(state, _stateFile.ReadFile());
         }
     }
 }

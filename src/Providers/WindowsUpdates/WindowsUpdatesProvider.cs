@@ -60,10 +60,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
             {
                 windowsUpdatesTask = Task.Run(() => GetWindowsUpdates());
                 // If the search takes longer than three minutes, this returns without cancelling
-                // it. A faulted task makes Wait throw, and the catch below handles that. Either
-                // way nothing is collected this run.
+                // it. A faulted task makes Wait throw, and the catch below handles that. A null
+                // result means the updates could not be read. Either way nothing is collected
+                // this run.
                 windowsUpdatesTask.Wait(TimeSpan.FromMinutes(3)); //3min timeout
-                if (windowsUpdatesTask.Status != TaskStatus.RanToCompletion || !windowsUpdatesTask.IsCompleted)
+                if (windowsUpdatesTask.Status != TaskStatus.RanToCompletion || !windowsUpdatesTask.IsCompleted || windowsUpdatesTask.Result == null)
                 {
                     LOG.Info("Failed to get windows updates, ending for provider");
                     windowsUpdatesTask.Dispose();
@@ -120,18 +121,18 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
                 LOG.Warn("Cannot create update searcher: " + ex.Message);
             }
 
-            // An empty list still counts as a successful run, so cleanup may then mark every
-            // previously pending update as Not Applicable.
+            // Null, not an empty list, so that cleanup does not take every previously pending
+            // update for vanished.
             if (searcher == null)
             {
                 string message = "Failed to create searcher, either service is disabled or some exception encountered";
                 _logManager.LogWindowsEventInformation(message, WindowsEventCodes.WARN_UNABLETO_SECTION);
                 LOG.Warn(message);
-                return data;
+                return null;
             }
 
-            // The list and the history are read independently. If one fails, that source stays
-            // empty and the other is still used.
+            // A failed list search ends the run in the same way. A failed history read leaves
+            // the history empty, and the list is still used.
             try
             {
                 updateEvents = this.GetWindowsUpdatesList(searcher) ?? new List<WindowsUpdatesDataClass>(0);
@@ -142,6 +143,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
                 string message = $"Error getting Windows updates, {ex}";
                 _logManager.LogWindowsEventInformation(message, WindowsEventCodes.WARN_UNABLETO_SECTION);
                 LOG.Warn(message);
+                return null;
             }
             try
             {
