@@ -24,6 +24,22 @@ namespace Interop.WUApiLib
         utDriver
     }
 
+    public enum UpdateOperation
+    {
+        uoInstallation = 1,
+        uoUninstallation
+    }
+
+    public enum OperationResultCode
+    {
+        orcNotStarted,
+        orcInProgress,
+        orcSucceeded,
+        orcSucceededWithErrors,
+        orcFailed,
+        orcAborted
+    }
+
     public class UpdateIdentity
     {
         public string UpdateID { get; set; }
@@ -96,6 +112,8 @@ namespace Interop.WUApiLib
     public interface IUpdateHistoryEntry2
     {
         DateTime Date { get; }
+        UpdateOperation Operation { get; }
+        OperationResultCode ResultCode { get; }
         UpdateIdentity UpdateIdentity { get; }
         string Title { get; }
         string Description { get; }
@@ -105,6 +123,10 @@ namespace Interop.WUApiLib
     public class UpdateHistoryEntry : IUpdateHistoryEntry2
     {
         public DateTime Date { get; set; }
+
+        public UpdateOperation Operation { get; set; }
+
+        public OperationResultCode ResultCode { get; set; }
 
         public UpdateIdentity UpdateIdentity { get; set; }
 

@@ -22,6 +22,7 @@ namespace WindowsUpdates.Tests
     {
         private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
         private readonly ProviderStateFile _stateFile;
+        private const string Installed = "'Operation':'uoInstallation','ResultCode':'orcSucceeded'";
 
         public WindowsUpdatesProviderTests()
         {
@@ -87,7 +88,9 @@ namespace WindowsUpdates.Tests
             var collected = Run(
                 Update("A", ",'IsDownloaded':true,'DownloadPriority':'dpHigh','Type':'utDriver','KBArticleIDs':['1','2']", categories)
                 + "," + Update("B", ",'IsInstalled':true") + "," + Update("C") + "," + Update("H"),
-                "{'UpdateIdentity':{'UpdateID':'H'},'Title':'Fix (KB42) and KB7','Categories':[{'Name':'Fixes','Type':'updateclassification','CategoryID':'f'}]}");
+                $"{{{Installed},'UpdateIdentity':{{'UpdateID':'H'}},'Title':'Fix (KB42) and KB7','Categories':[{{'Name':'Fixes','Type':'updateclassification','CategoryID':'f'}}]}},"
+                + "{'Operation':'uoInstallation','ResultCode':'orcFailed','UpdateIdentity':{'UpdateID':'C'}},"
+                + "{'Operation':'uoUninstallation','ResultCode':'orcSucceeded','UpdateIdentity':{'UpdateID':'A'}}");
 
             Assert.Equal(new[] { "A", "B", "C", "H" }, collected.Select(u => u.Id));
             var a = collected[0];
@@ -132,7 +135,7 @@ namespace WindowsUpdates.Tests
         {
             Configure("{'providers':{'WindowsUpdates':{'dncHistory':true}}}");
 
-            var collected = Run(Update("A"), "{'UpdateIdentity':{'UpdateID':'H'},'Title':'H'}");
+            var collected = Run(Update("A"), $"{{{Installed},'UpdateIdentity':{{'UpdateID':'H'}},'Title':'H'}}");
 
             Assert.Equal("A", collected.Single().Id);
         }

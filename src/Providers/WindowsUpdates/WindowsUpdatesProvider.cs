@@ -276,8 +276,15 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
         }
         private static WindowsUpdatesDataClass GetDataClassFromUpdate(IUpdateHistoryEntry2 update)
         {
-            // Every history entry is reported as Installed. Size, priority, type and severity are
-            // not set, so sizes stay zero and the strings stay null.
+            // Only a successful installation is reported, as Installed; a failed or aborted attempt
+            // or an uninstallation gives null, so that it does not replace the update in the list.
+            // Size, priority, type and severity are not set, so sizes stay zero and the strings
+            // stay null.
+            if (update.Operation != UpdateOperation.uoInstallation
+                || (update.ResultCode != OperationResultCode.orcSucceeded && update.ResultCode != OperationResultCode.orcSucceededWithErrors))
+            {
+                return null;
+            }
             var data = new WindowsUpdatesDataClass()
             {
                 DateTime = update.Date,
