@@ -67,7 +67,11 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
                 if (windowsUpdatesTask.Status != TaskStatus.RanToCompletion || !windowsUpdatesTask.IsCompleted || windowsUpdatesTask.Result == null)
                 {
                     LOG.Info("Failed to get windows updates, ending for provider");
-                    windowsUpdatesTask.Dispose();
+                    // A task that is still running cannot be disposed.
+                    if (windowsUpdatesTask.IsCompleted)
+                    {
+                        windowsUpdatesTask.Dispose();
+                    }
                     return;
                 }
                 else
