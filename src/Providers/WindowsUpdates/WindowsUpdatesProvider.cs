@@ -76,7 +76,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
                 }
                 else
                 {
-                    windowsUpdates = (windowsUpdatesTask?.Result ?? new List<WindowsUpdatesDataClass>());
+                    windowsUpdates = windowsUpdatesTask.Result ?? new List<WindowsUpdatesDataClass>();
                 }
             }
             catch (Exception ex)
@@ -164,8 +164,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
             // also has "A". Duplicates within history are all kept.
             foreach (var update in updateEvents)
             {
-                var e = historyEvents.Find(u => u.Id == update.Id);
-                if (e == null)
+                if (historyEvents.Find(u => u.Id == update.Id) == null)
                 {
                     data.Add(update);
                 }
@@ -188,8 +187,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
             {
                 try
                 {
-                    var tmp = GetDataClassFromUpdate(update);
-                    updatesEvents.Add(tmp);
+                    updatesEvents.Add(GetDataClassFromUpdate(update));
                     // A mismatch is only reported, and the record is kept.
                     if (update.IsInstalled != update.IsPresent)
                     {
@@ -226,10 +224,10 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
             {
                 try
                 {
-                    var tmp = GetDataClassFromUpdate(update);
-                    if (tmp != null)
+                    var dataClass = GetDataClassFromUpdate(update);
+                    if (dataClass != null)
                     {
-                        updatesEvents.Add(tmp);
+                        updatesEvents.Add(dataClass);
                     }
                 }
                 catch (Exception ex)
