@@ -195,7 +195,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
                         LOG.Debug(invalidUpdateLog);
                         _logManager.LogWindowsEventError(invalidUpdateLog, WindowsEventCodes.InValidWindowsUpdate);
                     }
-                    LOG.Debug($"Update Info Name : {update.Title}, Unpdate ID : {update.Identity.UpdateID.ToString()}, Update Revision Number : {update.Identity.RevisionNumber.ToString()} ");
+                    LOG.Debug($"Update Info Name : {update.Title}, Unpdate ID : {update.Identity.UpdateID}, Update Revision Number : {update.Identity.RevisionNumber.ToString()} ");
                 }
                 catch (Exception ex)
                 {
@@ -267,9 +267,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
             // case.
             foreach (ICategory category in update.Categories)
             {
-                if (category.Type.ToString().ToLower() == "UpdateClassification".ToLower())
+                if (category.Type.ToLower() == "UpdateClassification".ToLower())
                 {
-                    data.Classification = category.Name.ToString();
+                    data.Classification = category.Name;
                     data.CategoryID = category.CategoryID;
                     break;
                 }
@@ -290,7 +290,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
             var data = new WindowsUpdatesDataClass()
             {
                 DateTime = update.Date,
-                Id = update.UpdateIdentity.UpdateID.ToString(),
+                Id = update.UpdateIdentity.UpdateID,
                 Name = update.Title,
                 Description = update.Description,
                 Status = "Installed",
@@ -315,9 +315,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
 
             foreach (ICategory category in update.Categories)
             {
-                if (category.Type.ToString().ToLower() == "UpdateClassification".ToLower())
+                if (category.Type.ToLower() == "UpdateClassification".ToLower())
                 {
-                    data.Classification = category.Name.ToString();
+                    data.Classification = category.Name;
                     data.CategoryID = category.CategoryID;
                     break;
                 }
