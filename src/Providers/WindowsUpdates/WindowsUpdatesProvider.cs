@@ -76,7 +76,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Providers.WindowsUpdates
                 }
                 else
                 {
-                    windowsUpdates = windowsUpdatesTask.Result ?? new List<WindowsUpdatesDataClass>();
+                    windowsUpdates = windowsUpdatesTask.Result;
                 }
             }
             catch (Exception ex)
